@@ -1,0 +1,41 @@
+using System.Text;
+using System.Net;
+using System.Net.Sockets;
+
+namespace UDPSupport {
+    public class BroadcastSocket {
+        public const int MAX_MESSAGE_LENGTH = 512;        // Small things on the internet should be no larger than this
+        public static int DEFAULT_PORT = 9861;
+
+        public BroadcastSocket() : this(DEFAULT_PORT) {
+        }
+
+        public Socket sendSock = null;                                    // Socket for sending
+        public byte[] databuf = new byte[MAX_MESSAGE_LENGTH];             // We define a fixed-size storage for datagrams
+        private IPEndPoint sendAddress = null;                            // Broadcast address and port the datagrams go to
+
+        public BroadcastSocket(int port) {
+            sendAddress = new IPEndPoint(IPAddress.Broadcast, port);
+            sendSock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            // Without this flag, SendTo to the broadcast address is refused by the socket.
+            sendSock.EnableBroadcast = true;
+        }
+
+        public void Broadcast(string sMsg) {
+            UTF8Encoding sp = new UTF8Encoding();
+            Broadcast(sp.GetBytes(sMsg));
+        }
+
+        /// <summary>
+        /// Input is cut at 512 bytes, and the whole 512-byte buffer is always sent, so the receiver
+        /// sees 512 bytes even for a short message.
+        /// </summary>
+        public void Broadcast(byte[] buffer) {
+            //Copy it into the data buffer
+            for (int i = 0; i < MAX_MESSAGE_LENGTH && i < buffer.Length; i++) {
+                databuf[i] = buffer[i];
+            }
+            sendSock.SendTo(databuf, sendAddress);               // Send it off to the network
+        }
+    }
+}

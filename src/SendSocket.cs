@@ -1,0 +1,41 @@
+using System.Text;
+using System.Net;
+using System.Net.Sockets;
+
+namespace UDPSupport {
+    public class SendSocket {
+        public const int MAX_MESSAGE_LENGTH = 512;        // Small things on the internet should be no larger than this
+        public static int DEFAULT_PORT = 9861;
+
+        public Socket sendSock = null;                                    // Socket for sending
+        public byte[] databuf = new byte[MAX_MESSAGE_LENGTH];             // We define a fixed-size storage for datagrams
+        private IPEndPoint sendAddress = null;                            // Remote address and port the datagrams go to
+
+        /// <summary>
+        /// Throws on construction if the address is not a literal IP; host names are not resolved.
+        /// </summary>
+        public SendSocket(string address, int port) {
+            sendAddress = new IPEndPoint(IPAddress.Parse(address), port);
+            sendSock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        }
+
+        public void Send(string sMsg) {
+            UTF8Encoding sp = new UTF8Encoding();
+            Send(sp.GetBytes(sMsg));
+        }
+
+        /// <summary>
+        /// Input beyond 512 bytes is dropped, and every datagram goes out as the full 512-byte
+        /// buffer whatever the input length, so a 5-byte message still sends 512 bytes.
+        /// </summary>
+        public void Send(byte[] buffer) {
+            //Copy it into the data buffer
+            for (int i = 0; i < MAX_MESSAGE_LENGTH && i < buffer.Length; i++) {
+                databuf[i] = buffer[i];
+            }
+            // Reuses databuf on every call, so concurrent sends on one instance share the same
+            // bytes.
+            sendSock.SendTo(databuf, sendAddress);               // Send it off to the network
+        }
+    }
+}
