@@ -27,15 +27,14 @@ namespace UDPSupport {
         }
 
         /// <summary>
-        /// Input is cut at 512 bytes, and the whole 512-byte buffer is always sent, so the receiver
-        /// sees 512 bytes even for a short message.
+        /// Input beyond 512 bytes is dropped; only the copied bytes are sent, so a 5-byte message sends 5 bytes.
         /// </summary>
         public void Broadcast(byte[] buffer) {
             //Copy it into the data buffer
             for (int i = 0; i < MAX_MESSAGE_LENGTH && i < buffer.Length; i++) {
                 databuf[i] = buffer[i];
             }
-            sendSock.SendTo(databuf, sendAddress);               // Send it off to the network
+            sendSock.SendTo(databuf, System.Math.Min(buffer.Length, MAX_MESSAGE_LENGTH), SocketFlags.None, sendAddress);               // Send it off to the network
         }
     }
 }

@@ -57,7 +57,7 @@ namespace UDPSupport {
         }
 
         public void StartReceive() {
-            res = rcvSock.BeginReceiveFrom(databuf, 0, databuf.Length, SocketFlags.Partial, ref remote, new AsyncCallback(rcvRoutine), null);
+            res = rcvSock.BeginReceiveFrom(databuf, 0, databuf.Length, SocketFlags.None, ref remote, new AsyncCallback(rcvRoutine), null);
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace UDPSupport {
                 databuf = new byte[ReceiverSocket.MAX_MESSAGE_LENGTH];
                 // Posting the next receive before invoking the handler keeps datagrams flowing
                 // while a slow handler runs.
-                res = rcvSock.BeginReceiveFrom(databuf, 0, databuf.Length, SocketFlags.Partial, ref remote, new AsyncCallback(rcvRoutine), null);
+                res = rcvSock.BeginReceiveFrom(databuf, 0, databuf.Length, SocketFlags.None, ref remote, new AsyncCallback(rcvRoutine), null);
 
                 // Copying the event to a local avoids a race with a subscriber detaching between
                 // the check and the call.
@@ -87,6 +87,7 @@ namespace UDPSupport {
                     handler(buffer, tempRemote as IPEndPoint);
                 }
             } catch (ObjectDisposedException) { }   // Closing the socket ends the receive task by throwing this
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.OperationAborted) { }   // or this, for the receive it aborts
         }
     }
 }

@@ -25,8 +25,7 @@ namespace UDPSupport {
         }
 
         /// <summary>
-        /// Input beyond 512 bytes is dropped, and every datagram goes out as the full 512-byte
-        /// buffer whatever the input length, so a 5-byte message still sends 512 bytes.
+        /// Input beyond 512 bytes is dropped; only the copied bytes are sent, so a 5-byte message sends 5 bytes.
         /// </summary>
         public void Send(byte[] buffer) {
             //Copy it into the data buffer
@@ -35,7 +34,7 @@ namespace UDPSupport {
             }
             // Reuses databuf on every call, so concurrent sends on one instance share the same
             // bytes.
-            sendSock.SendTo(databuf, sendAddress);               // Send it off to the network
+            sendSock.SendTo(databuf, System.Math.Min(buffer.Length, MAX_MESSAGE_LENGTH), SocketFlags.None, sendAddress);               // Send it off to the network
         }
     }
 }
