@@ -65,8 +65,7 @@ namespace UDPSupport {
         /// called StartReceive.
         /// </summary>
         private void rcvRoutine(IAsyncResult ar) {
-            IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint tempRemote = (EndPoint)sender;
+            EndPoint tempRemote = new IPEndPoint(IPAddress.Any, 0);
 
             try {
                 int nrRead = rcvSock.EndReceiveFrom(ar, ref tempRemote);
