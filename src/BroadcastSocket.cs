@@ -22,8 +22,8 @@ namespace UDPSupport {
         }
 
         public void Broadcast(string sMsg) {
-            UTF8Encoding sp = new UTF8Encoding();
-            Broadcast(sp.GetBytes(sMsg));
+            UTF8Encoding utf8 = new UTF8Encoding();
+            Broadcast(utf8.GetBytes(sMsg));
         }
 
         /// <summary>

@@ -20,8 +20,8 @@ namespace UDPSupport {
         }
 
         public void Send(string sMsg) {
-            UTF8Encoding sp = new UTF8Encoding();
-            Send(sp.GetBytes(sMsg));
+            UTF8Encoding utf8 = new UTF8Encoding();
+            Send(utf8.GetBytes(sMsg));
         }
 
         /// <summary>
